@@ -70,7 +70,10 @@ namespace Torritix.AddIns.ViewAddIn.CalsaRo
         public override void OnHide()
         {
             Helper.log.Info("OnHide called");
-            tejasLogin.Hide();
+            if (isAdmin)
+            {
+                tejasLogin.Hide();
+            }
         }
 
         /// <summary>
@@ -143,7 +146,10 @@ namespace Torritix.AddIns.ViewAddIn.CalsaRo
         /// </summary>
         void PowerShellAsyncHandler()
         {
-            SetCurrentPage();
+            if (isAdmin)
+            {
+                SetCurrentPage();
+            }
         }
 
         private bool CheckIfUserRoleIsAdmin()
