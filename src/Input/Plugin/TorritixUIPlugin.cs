@@ -266,24 +266,24 @@ namespace Torritix.AddIns.ViewAddIn.CalsaRo
                 if (contextObj != null)
                 {
                     //added for SSL support
-                    ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls;
+                    ServicePointManager.SecurityProtocol = SecurityProtocolType.SystemDefault;
                     ServicePointManager.ServerCertificateValidationCallback =
-                    (sender, certificate, chain, sslPolicyErrors) => true;
+                    (sender, certificate, chain, sslPolicyErrors) => sslPolicyErrors == SslPolicyErrors.None;
                     Helper.log.Info("Username entered is: " + UserDetails.UserName);
 
                     string consoleType = string.Empty;
                     if (Helper.host != string.Empty)
                         consoleType = Helper.scvmmConsole;
 
-                    string Parameters = System.Web.HttpUtility.UrlEncode("requestObj[j_username]") + "=" + UserDetails.UserName + "&";
-                    Parameters += System.Web.HttpUtility.UrlEncode("requestObj[username]") + "=" + UserDetails.UserName + "&";
-                    Parameters += System.Web.HttpUtility.UrlEncode("requestObj[j_password]") + "=" + tejasLogin.tejasPassword + "&";
-                    Parameters += System.Web.HttpUtility.UrlEncode("requestObj[password]") + "=" + tejasLogin.tejasPassword + "&";
-                    Parameters += "contextName=" + contextObj.Name + "&";
+                    string Parameters = System.Web.HttpUtility.UrlEncode("requestObj[j_username]") + "=" + System.Web.HttpUtility.UrlEncode(UserDetails.UserName) + "&";
+                    Parameters += System.Web.HttpUtility.UrlEncode("requestObj[username]") + "=" + System.Web.HttpUtility.UrlEncode(UserDetails.UserName) + "&";
+                    Parameters += System.Web.HttpUtility.UrlEncode("requestObj[j_password]") + "=" + System.Web.HttpUtility.UrlEncode(tejasLogin.tejasPassword) + "&";
+                    Parameters += System.Web.HttpUtility.UrlEncode("requestObj[password]") + "=" + System.Web.HttpUtility.UrlEncode(tejasLogin.tejasPassword) + "&";
+                    Parameters += "contextName=" + System.Web.HttpUtility.UrlEncode(contextObj.Name) + "&";
                     Parameters += "contextGuid=" + contextObj.ID.ToString() + "&";
-                    Parameters += "UserName=" + UserDetails.UserName + "&";
+                    Parameters += "UserName=" + System.Web.HttpUtility.UrlEncode(UserDetails.UserName) + "&";
                     Parameters += "consoleType=" + consoleType + "&";
-                    Parameters += "HOST=" + Helper.host + "&";
+                    Parameters += "HOST=" + System.Web.HttpUtility.UrlEncode(Helper.host) + "&";
 
                     System.Text.UTF8Encoding encoding = new System.Text.UTF8Encoding();
                     Byte[] formPostBytes = encoding.GetBytes(Parameters);
