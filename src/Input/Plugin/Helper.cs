@@ -14,7 +14,7 @@ namespace Torritix.AddIns.ViewAddIn.CalsaRo
         /// <summary>
         /// Whether the appliance answers: not known until the check of PowershellHandlerClass ends.
         /// </summary>
-        public enum ConnectionAvailalePossibleValues
+        public enum ConnectionAvailablePossibleValues
         {
             FirstTimeLaunch,
             Available,
@@ -31,7 +31,7 @@ namespace Torritix.AddIns.ViewAddIn.CalsaRo
         public const string serverIndexPath = "/omimssc/index.html";
 
         public static readonly ILog log = LogManager.GetLogger(typeof(Helper));
-        public static ConnectionAvailalePossibleValues connectionAvailable = ConnectionAvailalePossibleValues.FirstTimeLaunch;
+        public static ConnectionAvailablePossibleValues connectionAvailable = ConnectionAvailablePossibleValues.FirstTimeLaunch;
         public static string htmlRootFolder = string.Empty;
         public static string applianceAddress = string.Empty;
         public static string host = string.Empty;

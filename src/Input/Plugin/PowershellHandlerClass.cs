@@ -31,11 +31,11 @@ namespace Torritix.AddIns.ViewAddIn.CalsaRo
         {
             if (error == null && output.Contains(true))
             {
-                Helper.connectionAvailable = Helper.ConnectionAvailalePossibleValues.Available;
+                Helper.connectionAvailable = Helper.ConnectionAvailablePossibleValues.Available;
             }
             else
             {
-                Helper.connectionAvailable = Helper.ConnectionAvailalePossibleValues.Error;
+                Helper.connectionAvailable = Helper.ConnectionAvailablePossibleValues.Error;
                 Helper.log.Error("The appliance " + serverPath + " does not answer on port 443: " + (error == null ? "False" : error.Message));
             }
             webBrowser.Dispatcher.BeginInvoke(new Action(() =>

@@ -194,18 +194,18 @@ namespace Torritix.AddIns.ViewAddIn.CalsaRo
             {
                 if (!tejasLogin.loginWindowRequired)
                 {
-                    if (Helper.connectionAvailable == Helper.ConnectionAvailalePossibleValues.FirstTimeLaunch)
+                    if (Helper.connectionAvailable == Helper.ConnectionAvailablePossibleValues.FirstTimeLaunch)
                     {
                         if (checkIfFileExists(Helper.htmlRootFolder + Helper.resourceFolderPath + Helper.loadingPage))
                         {
                             webBrowser.Navigate(Helper.htmlRootFolder + Helper.resourceFolderPath + Helper.loadingPage);
                         }
                     }
-                    else if (Helper.connectionAvailable == Helper.ConnectionAvailalePossibleValues.Available)
+                    else if (Helper.connectionAvailable == Helper.ConnectionAvailablePossibleValues.Available)
                     {
                         navigateToPageHelper();
                     }
-                    else if (Helper.connectionAvailable == Helper.ConnectionAvailalePossibleValues.Error)
+                    else if (Helper.connectionAvailable == Helper.ConnectionAvailablePossibleValues.Error)
                     {
                         if (checkIfFileExists(Helper.htmlRootFolder + Helper.resourceFolderPath + Helper.errorPage))
                         {
